@@ -20,11 +20,13 @@ namespace Torritix.TechHub.Plugins
         private const string Description = "Collect ePSA test results log";
 
         private readonly Lazy<IEpsaLogInfoRetriever> _retriever;
+        private readonly IAgent _agent;
 
         internal const string ErrorMessage = "Failure during the collection of Epsa information.";
 
         public EpsaLogCollectorPlugin(IAgent agent) : base(LogId)
         {
+            _agent = agent;
             // Resolved lazily so the platform-services dependency need only be present when
             // collection first runs; a missing one throws then and is not retried, since the
             // failed factory result is cached.
