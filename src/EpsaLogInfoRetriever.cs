@@ -92,8 +92,8 @@ namespace Torritix.TechHub.Plugins
                 // A length below 15 makes the string count negative, which throws and drops this
                 // record via the catch below.
                 byte diagRecSize = readBytes[recordPosition]; //DiagWriteRecordMemory.DebugSize
-                var currentPostion = recordPosition + OffsetOfTimestamp; // DiagWriteRecordMemory.TimeStamp
-                uint timestamp = BitConverter.ToUInt32(readBytes, currentPostion);
+                var currentPosition = recordPosition + OffsetOfTimestamp; // DiagWriteRecordMemory.TimeStamp
+                uint timestamp = BitConverter.ToUInt32(readBytes, currentPosition);
 
                 _log.Trace(EpsaLogCollectorPlugin.ErrorMessage).Trace($"{nameof(diagRecSize)}: {diagRecSize}, \n {nameof(timestamp)}: {DecodeTimestamp(timestamp)},\n Flag: {readBytes[recordPosition + 1]}");
                 var epsaLog = new Datatypes.EpsaLog
@@ -102,17 +102,17 @@ namespace Torritix.TechHub.Plugins
                     Timestamp = timeStamp.FromDateTime(DecodeTimestamp(timestamp))
                 };
 
-                currentPostion = recordPosition + OffsetOfErrorCode;  //DiagWriteRecordMemory.ErrorCode;
-                epsaLog.ErrorCode = BitConverter.ToUInt32(readBytes, currentPostion);
+                currentPosition = recordPosition + OffsetOfErrorCode;  //DiagWriteRecordMemory.ErrorCode;
+                epsaLog.ErrorCode = BitConverter.ToUInt32(readBytes, currentPosition);
 
-                currentPostion = recordPosition + OffsetOfDiagnosticVersion; //DiagWriteRecordMemory.DiagnosticVer;
-                epsaLog.DiagnosticVersion = BitConverter.ToUInt16(readBytes, currentPostion);
+                currentPosition = recordPosition + OffsetOfDiagnosticVersion; //DiagWriteRecordMemory.DiagnosticVer;
+                epsaLog.DiagnosticVersion = BitConverter.ToUInt16(readBytes, currentPosition);
 
                 //Read String
-                currentPostion = recordPosition + SizeOfDiagRecordHeader; // DiagWriteRecordMemory.Diag_Record_Hdr_Size
+                currentPosition = recordPosition + SizeOfDiagRecordHeader; // DiagWriteRecordMemory.Diag_Record_Hdr_Size
                 // The string area is a run of NUL-terminated ASCII strings filling the rest of the
                 // record.
-                var stringTable = Encoding.ASCII.GetString(readBytes, currentPostion, diagRecSize - SizeOfDiagRecordHeader);
+                var stringTable = Encoding.ASCII.GetString(readBytes, currentPosition, diagRecSize - SizeOfDiagRecordHeader);
                 _log.Trace(EpsaLogCollectorPlugin.ErrorMessage).Trace($"Readstringssize: {diagRecSize - SizeOfDiagRecordHeader}, \n {nameof(stringTable)}: {stringTable}");
 
                 if (!string.IsNullOrEmpty(stringTable))
