@@ -3,7 +3,7 @@ using Torritix.TechHub.Plugins.CommonPlatformServices.Interfaces;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using System.Text;
-using timeStamp = Google.Protobuf.WellKnownTypes.Timestamp;
+using Timestamp = Google.Protobuf.WellKnownTypes.Timestamp;
 
 namespace Torritix.TechHub.Plugins
 {
@@ -99,7 +99,7 @@ namespace Torritix.TechHub.Plugins
                 var epsaLog = new Datatypes.EpsaLog
                 {
                     TestPass = (readBytes[recordPosition + 1] & 0x1) == 0x1,
-                    Timestamp = timeStamp.FromDateTime(DecodeTimestamp(timestamp))
+                    Timestamp = Timestamp.FromDateTime(DecodeTimestamp(timestamp))
                 };
 
                 currentPosition = recordPosition + OffsetOfErrorCode;  //DiagWriteRecordMemory.ErrorCode;
