@@ -17,7 +17,7 @@ namespace Torritix.TechHub.Plugins
         /// bits give the log size in bytes.
         /// </summary>
         private const int CompatibilityBitMask = 0x8000;
-        private const int SizeInfoMask = 0x7fff;
+        internal const int SizeInfoMask = 0x7fff;
         private const int SizeOfHeader = 4;
 
         public EpsaLogDataRetriever(IDtpLog log, ICommonPlatformServices cps) : base(log)

@@ -49,7 +49,7 @@ namespace Torritix.TechHub.Plugins
             int recordPosition = 0;
             // Same 15-bit size as validated by the data retriever; e.g. a first word 0x8040 gives
             // 64, so records are read from offset 4 up to 64.
-            var sizeOfLog = BitConverter.ToUInt16(readBytes, recordPosition) & 0x7FFF;
+            var sizeOfLog = BitConverter.ToUInt16(readBytes, recordPosition) & EpsaLogDataRetriever.SizeInfoMask;
             recordPosition += SizeOfHeader;
 
             var epsaIndex = 0;
@@ -95,10 +95,10 @@ namespace Torritix.TechHub.Plugins
                 var currentPosition = recordPosition + OffsetOfTimestamp; // DiagWriteRecordMemory.TimeStamp
                 uint timestamp = BitConverter.ToUInt32(readBytes, currentPosition);
 
-                _log.Trace(EpsaLogCollectorPlugin.ErrorMessage).Trace($"{nameof(diagRecSize)}: {diagRecSize}, \n {nameof(timestamp)}: {DecodeTimestamp(timestamp)},\n Flag: {readBytes[recordPosition + 1]}");
+                _log.Trace(EpsaLogCollectorPlugin.ErrorMessage).Trace($"{nameof(diagRecSize)}: {diagRecSize}, \n {nameof(timestamp)}: {DecodeTimestamp(timestamp)},\n Flag: {readBytes[recordPosition + OffsetOfFlags]}");
                 var epsaLog = new Datatypes.EpsaLog
                 {
-                    TestPass = (readBytes[recordPosition + 1] & 0x1) == 0x1,
+                    TestPass = (readBytes[recordPosition + OffsetOfFlags] & 0x1) == 0x1,
                     Timestamp = Timestamp.FromDateTime(DecodeTimestamp(timestamp))
                 };
 
