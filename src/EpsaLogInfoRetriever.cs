@@ -159,9 +159,7 @@ namespace Torritix.TechHub.Plugins
                 int second = (int)(timeStamp & 0x3F);
                 _log.Trace($"{nameof(year)}: {year}, {nameof(month)}: {month}, {nameof(day)}: {day}, {nameof(hour)}: {hour}, {nameof(minute)}: {minute}, {nameof(second)}: {second}");
                 // Stored time is read as machine-local and converted to UTC.
-                DateTime dateTime = new(year, month, day, hour, minute, second, DateTimeKind.Local);
-                dateTime = dateTime.ToUniversalTime();
-                return dateTime;
+                return new DateTime(year, month, day, hour, minute, second, DateTimeKind.Local).ToUniversalTime();
             }
             catch (Exception e)
             {
