@@ -61,10 +61,10 @@ namespace Torritix.TechHub.Plugins
                 // the next slot or throw past the buffer end.
                 _cps.SEepromInstance.ReadSEepromPage(index).CopyTo(readBytes, index * pageSize);
 
-                //vailidate eeprom data
+                //validate eeprom data
                 if (index == 0)
                 {
-                    //first word is the data compatibility/size informarion
+                    //first word is the data compatibility/size information
                     ushort sizeInfo = BitConverter.ToUInt16(readBytes, 0);
                     // The header check runs right after page 0 so an invalid log stops before the
                     // remaining pages are read.

@@ -127,10 +127,10 @@ namespace Torritix.TechHub.Plugins
                             // The leading '~' is stripped from the stored validation code.
                             epsaLog.ValidationCode = str[1..];
                         }
-                        //starts with '#' – Sub Test Numb er String
+                        //starts with '#' – Sub Test Number String
                         else if (!str.StartsWith("#"))
                         {
-                            epsaLog.Description = str; //Occurance String
+                            epsaLog.Description = str; //Occurrence String
                         }
                     }
                 }
